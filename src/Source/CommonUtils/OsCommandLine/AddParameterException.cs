@@ -1,0 +1,11 @@
+using System;
+
+namespace CommonUtils.OsCommandLine
+{
+    public class AddParameterException : Exception
+    {
+        public AddParameterException(string message) : base(message)
+        {
+        }
+    }
+}

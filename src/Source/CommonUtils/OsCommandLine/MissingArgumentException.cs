@@ -1,0 +1,11 @@
+using System;
+
+namespace CommonUtils.OsCommandLine
+{
+    public class MissingArgumentException : Exception
+    {
+        public MissingArgumentException(string message) : base(message)
+        {
+        }
+    }
+}

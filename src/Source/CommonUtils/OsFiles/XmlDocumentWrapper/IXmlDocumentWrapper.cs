@@ -1,0 +1,11 @@
+using System.Xml;
+
+namespace CommonUtils.OsFiles.XmlDocumentWrapper
+{
+    public interface IXmlDocumentWrapper
+    {
+        void Load(string path);
+
+        XmlNodeList SelectNodes(string xpath);
+    }
+}
