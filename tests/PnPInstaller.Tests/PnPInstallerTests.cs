@@ -69,9 +69,14 @@ namespace PnPInstaller.Tests
             return Run(new OsExecute(), args);
         }
 
+        private string[] ActionArgs(string action, string files, params string[] more)
+        {
+            return new[] { action, "-f", files, "-l", m_logPath, "-ic", m_cachePath, "-pi", "package" }.Concat(more).ToArray();
+        }
+
         private ReturnCode RunAction(string action, string files, params string[] more)
         {
-            return Run(new[] { action, "-f", files, "-l", m_logPath, "-ic", m_cachePath, "-pi", "package" }.Concat(more).ToArray());
+            return Run(ActionArgs(action, files, more));
         }
 
         private string WriteInf(string path, string catalogLine)
@@ -182,9 +187,7 @@ namespace PnPInstaller.Tests
         [InlineData(ReturnCode.SUCCESS, "-ignorereboot")]
         public void ExitCode3010AsksForRebootUnlessIgnored(ReturnCode expected, params string[] more)
         {
-            string[] args = new[] { "-i", "-f", WriteInf("a.inf", "CatalogFile=a.cat"), "-l", m_logPath, "-ic", m_cachePath, "-pi", "package" };
-
-            Assert.Equal(expected, Run(new RebootRequiredExecute(), args.Concat(more).ToArray()));
+            Assert.Equal(expected, Run(new RebootRequiredExecute(), ActionArgs("-i", WriteInf("a.inf", "CatalogFile=a.cat"), more)));
             Assert.Equal(new[] { Path.Combine(m_root, "a.inf") + " -> oem7.inf" }, CachedInfs());
         }
 
