@@ -138,7 +138,7 @@ namespace PnPInstaller
             catch (Exception e)
             {
                 Logger.Instance.Log(LogLevel.ERROR, e);
-                ret = 1; // ERROR
+                ret = (int)ReturnCode.ERROR;
             }    
 
             return ret;

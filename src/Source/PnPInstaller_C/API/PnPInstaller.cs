@@ -472,11 +472,11 @@ namespace PnPInstaller
 
                 string installResult;
                 int retVal = InstallINF(inf, out installResult);
-                if (retVal == 0x430 || retVal == 3010)
+                if (retVal == (int)ReturnCode.MARKED_FOR_DELETION || retVal == (int)ReturnCode.REBOOT_REQUIRED)
                 {
                     ret = ReturnCode.REBOOT_REQUIRED;
                 }
-                else if (retVal != 0 && // SUCCESS
+                else if (retVal != (int)ReturnCode.SUCCESS &&
                          retVal != 259) // ERROR_NO_MORE_ITEMS - INF already installed
                 {
                     m_logger.Log(LogLevel.ERROR, "Failed to install INF, error code: " + retVal);
@@ -582,11 +582,11 @@ namespace PnPInstaller
 
                     string installResult;
                     int retVal = UninstallINF(publishedName, out installResult);
-                    if (retVal == 0x430 || retVal == 3010)
+                    if (retVal == (int)ReturnCode.MARKED_FOR_DELETION || retVal == (int)ReturnCode.REBOOT_REQUIRED)
                     {
                         ret = ReturnCode.REBOOT_REQUIRED;
                     }
-                    else if (retVal != 0 && // SUCCESS
+                    else if (retVal != (int)ReturnCode.SUCCESS &&
                              retVal != 259) // ERROR_NO_MORE_ITEMS - INF already installed
                     {
                         m_logger.Log(LogLevel.ERROR, "Failed to uninstall INF, error code: " + retVal);
@@ -630,11 +630,11 @@ namespace PnPInstaller
                 {
                     string uninstallResult;
                     int retVal = UninstallINF(info, out uninstallResult);
-                    if (retVal == 0x430 || retVal == 3010)
+                    if (retVal == (int)ReturnCode.MARKED_FOR_DELETION || retVal == (int)ReturnCode.REBOOT_REQUIRED)
                     {
                         ret = ReturnCode.REBOOT_REQUIRED;
                     }
-                    else if (retVal != 0 && // SUCCESS
+                    else if (retVal != (int)ReturnCode.SUCCESS &&
                              retVal != 259) // ERROR_NO_MORE_ITEMS - INF already installed
                     {
                         m_logger.Log(LogLevel.ERROR, "Failed to uninstall INF, error code: " + retVal);
