@@ -15,10 +15,10 @@ namespace PnPInstaller
         public static ReturnCode RunPnPInstaller(IPnPInstaller pnpInstaller, ICommandLineParser cmdParser, ILogger logger)
         {
             bool isHelp;
-            CommandLineParserReturnCode cmdParserRes = cmdParser.IsSwitchSet("help", out isHelp);
+            CommandLineParserReturnCode cmdParserRes = cmdParser.IsSwitchSet(PnPInstallerDefs.CMD_HELP_ID, out isHelp);
             if (cmdParserRes != CommandLineParserReturnCode.SUCCESS)
             {
-                logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", "help", cmdParserRes));
+                logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", PnPInstallerDefs.CMD_HELP_ID, cmdParserRes));
                 return ReturnCode.ERROR;
             }
 
@@ -29,10 +29,10 @@ namespace PnPInstaller
             }
 
             bool isIgnoreReboot;
-            cmdParserRes = cmdParser.IsSwitchSet("ignorereboot", out isIgnoreReboot);
+            cmdParserRes = cmdParser.IsSwitchSet(PnPInstallerDefs.CMD_IGNORE_REBOOT_ID, out isIgnoreReboot);
             if (cmdParserRes != CommandLineParserReturnCode.SUCCESS)
             {
-                logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", "ignorereboot", cmdParserRes));
+                logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", PnPInstallerDefs.CMD_IGNORE_REBOOT_ID, cmdParserRes));
                 return ReturnCode.ERROR;
             }
 
@@ -71,23 +71,20 @@ namespace PnPInstaller
             try
             {
                 string fullVersion = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).FileVersion;
-                cmdParser.InitCommandLineParser("PnPInstaller",
-                                                "This program is a wrapper for pnputil, it can install, uninstall or repair an INF installation.\n" +
-                                                "PnPInstaller {-i | -u | -r} -f Files -l LogPath [-h]",
-                                                fullVersion);
+                cmdParser.InitCommandLineParser(PnPInstallerDefs.PROGRAM_NAME, PnPInstallerDefs.PROGRAM_DESC, fullVersion);
 
-                if (cmdParser.AddSwitch("install", "i|install", "Install INF") != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException("install");
-                if (cmdParser.AddSwitch("repair", "r|repair", "Repair INF") != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException("repair");
-                if (cmdParser.AddSwitch("uninstall", "u|uninstall", "Uninstall INF") != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException("uninstall");
-                if (cmdParser.AddSwitch("cleanuninstall", "cu|cleanuninstall", "Uninstall all related INFs") != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException("cleanuninstall");
-                if (cmdParser.AddValue("catpatterns", "cat|catpatterns", "Catalog patterns for clean uninstall") != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException("catpatterns");
-                if (cmdParser.AddValue("files", "f|files", "INF files / Directories that contain INFs / ZIPs that contain INFs") != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException("files");
-                if (cmdParser.AddValue("logPath", "l|logpath", "Path to log file") != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException("logPath");
-                if (cmdParser.AddValue("infCachePath", "ic|infcachepath", "INF cache file path") != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException("infCachePath");
-                if (cmdParser.AddValue("packageId", "pi|packageid", "Package ID") != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException("packageId");
-                if (cmdParser.AddSwitch("drymode", "dry|drymode", "Don't install/uninstall INFs") != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException("drymode");
-                if (cmdParser.AddSwitch("ignorereboot", "ignorereboot", "Don't return reboot request if needed") != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException("ignorereboot");
-                if (cmdParser.AddSwitch("help", "h|help", "Show this help message") != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException("help");
+                if (cmdParser.AddSwitch(PnPInstallerDefs.CMD_INSTALL_ID, PnPInstallerDefs.CMD_INSTALL_PARAMS, PnPInstallerDefs.CMD_INSTALL_DESC) != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException(PnPInstallerDefs.CMD_INSTALL_ID);
+                if (cmdParser.AddSwitch(PnPInstallerDefs.CMD_REPAIR_ID, PnPInstallerDefs.CMD_REPAIR_PARAMS, PnPInstallerDefs.CMD_REPAIR_DESC) != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException(PnPInstallerDefs.CMD_REPAIR_ID);
+                if (cmdParser.AddSwitch(PnPInstallerDefs.CMD_UNINSTALL_ID, PnPInstallerDefs.CMD_UNINSTALL_PARAMS, PnPInstallerDefs.CMD_UNINSTALL_DESC) != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException(PnPInstallerDefs.CMD_UNINSTALL_ID);
+                if (cmdParser.AddSwitch(PnPInstallerDefs.CMD_CLEAN_UNINSTALL_ID, PnPInstallerDefs.CMD_CLEAN_UNINSTALL_PARAMS, PnPInstallerDefs.CMD_CLEAN_UNINSTALL_DESC) != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException(PnPInstallerDefs.CMD_CLEAN_UNINSTALL_ID);
+                if (cmdParser.AddValue(PnPInstallerDefs.CMD_CAT_PATTERNS_ID, PnPInstallerDefs.CMD_CAT_PATTERNS_PARAMS, PnPInstallerDefs.CMD_CAT_PATTERNS_DESC) != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException(PnPInstallerDefs.CMD_CAT_PATTERNS_ID);
+                if (cmdParser.AddValue(PnPInstallerDefs.CMD_FILES_ID, PnPInstallerDefs.CMD_FILES_PARAMS, PnPInstallerDefs.CMD_FILES_DESC) != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException(PnPInstallerDefs.CMD_FILES_ID);
+                if (cmdParser.AddValue(PnPInstallerDefs.CMD_LOG_PATH_ID, PnPInstallerDefs.CMD_LOG_PATH_PARAMS, PnPInstallerDefs.CMD_LOG_PATH_DESC) != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException(PnPInstallerDefs.CMD_LOG_PATH_ID);
+                if (cmdParser.AddValue(PnPInstallerDefs.CMD_INF_CACHE_PATH_ID, PnPInstallerDefs.CMD_INF_CACHE_PATH_PARAMS, PnPInstallerDefs.CMD_INF_CACHE_PATH_DESC) != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException(PnPInstallerDefs.CMD_INF_CACHE_PATH_ID);
+                if (cmdParser.AddValue(PnPInstallerDefs.CMD_PACKAGE_ID_ID, PnPInstallerDefs.CMD_PACKAGE_ID_PARAMS, PnPInstallerDefs.CMD_PACKAGE_ID_DESC) != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException(PnPInstallerDefs.CMD_PACKAGE_ID_ID);
+                if (cmdParser.AddSwitch(PnPInstallerDefs.CMD_DRY_MODE_ID, PnPInstallerDefs.CMD_DRY_MODE_PARAMS, PnPInstallerDefs.CMD_DRY_MODE_DESC) != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException(PnPInstallerDefs.CMD_DRY_MODE_ID);
+                if (cmdParser.AddSwitch(PnPInstallerDefs.CMD_IGNORE_REBOOT_ID, PnPInstallerDefs.CMD_IGNORE_REBOOT_PARAMS, PnPInstallerDefs.CMD_IGNORE_REBOOT_DESC) != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException(PnPInstallerDefs.CMD_IGNORE_REBOOT_ID);
+                if (cmdParser.AddSwitch(PnPInstallerDefs.CMD_HELP_ID, PnPInstallerDefs.CMD_HELP_PARAMS, PnPInstallerDefs.CMD_HELP_DESC) != CommandLineParserReturnCode.SUCCESS) throw new AddParameterException(PnPInstallerDefs.CMD_HELP_ID);
 
                 CommandLineParserReturnCode retValue = cmdParser.Parse(args);
                 if (retValue != CommandLineParserReturnCode.SUCCESS)
@@ -119,7 +116,7 @@ namespace PnPInstaller
                 }
 
                 string logPath;
-                cmdParser.GetValue("logPath", out logPath);
+                cmdParser.GetValue(PnPInstallerDefs.CMD_LOG_PATH_ID, out logPath);
                 if (string.IsNullOrEmpty(logPath))
                 {
                     throw new MissingArgumentException("LogPath argument is missing (-l)");

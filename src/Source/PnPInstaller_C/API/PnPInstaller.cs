@@ -70,34 +70,34 @@ namespace PnPInstaller
             m_logger.Log(LogLevel.VERBOSE, "InitInstallMode()");
 
             bool isInstall;
-            CommandLineParserReturnCode cmdParserRes = cmdParser.IsSwitchSet("install", out isInstall);
+            CommandLineParserReturnCode cmdParserRes = cmdParser.IsSwitchSet(PnPInstallerDefs.CMD_INSTALL_ID, out isInstall);
             if (cmdParserRes != CommandLineParserReturnCode.SUCCESS)
             {
-                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", "install", cmdParserRes));
+                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", PnPInstallerDefs.CMD_INSTALL_ID, cmdParserRes));
                 return ReturnCode.ERROR;
             }
 
             bool isUninstall;
-            cmdParserRes = cmdParser.IsSwitchSet("uninstall", out isUninstall);
+            cmdParserRes = cmdParser.IsSwitchSet(PnPInstallerDefs.CMD_UNINSTALL_ID, out isUninstall);
             if (cmdParserRes != CommandLineParserReturnCode.SUCCESS)
             {
-                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", "uninstall", cmdParserRes));
+                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", PnPInstallerDefs.CMD_UNINSTALL_ID, cmdParserRes));
                 return ReturnCode.ERROR;
             }
 
             bool isCleanUninstall;
-            cmdParserRes = cmdParser.IsSwitchSet("cleanuninstall", out isCleanUninstall);
+            cmdParserRes = cmdParser.IsSwitchSet(PnPInstallerDefs.CMD_CLEAN_UNINSTALL_ID, out isCleanUninstall);
             if (cmdParserRes != CommandLineParserReturnCode.SUCCESS)
             {
-                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", "cleanuninstall", cmdParserRes));
+                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", PnPInstallerDefs.CMD_CLEAN_UNINSTALL_ID, cmdParserRes));
                 return ReturnCode.ERROR;
             }
 
             bool isRepair;
-            cmdParserRes = cmdParser.IsSwitchSet("repair", out isRepair);
+            cmdParserRes = cmdParser.IsSwitchSet(PnPInstallerDefs.CMD_REPAIR_ID, out isRepair);
             if (cmdParserRes != CommandLineParserReturnCode.SUCCESS)
             {
-                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", "repair", cmdParserRes));
+                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", PnPInstallerDefs.CMD_REPAIR_ID, cmdParserRes));
                 return ReturnCode.ERROR;
             }
 
@@ -125,10 +125,10 @@ namespace PnPInstaller
             }
 
             bool isDryMode;
-            cmdParserRes = cmdParser.IsSwitchSet("drymode", out isDryMode);
+            cmdParserRes = cmdParser.IsSwitchSet(PnPInstallerDefs.CMD_DRY_MODE_ID, out isDryMode);
             if (cmdParserRes != CommandLineParserReturnCode.SUCCESS)
             {
-                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", "drymode", cmdParserRes));
+                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", PnPInstallerDefs.CMD_DRY_MODE_ID, cmdParserRes));
                 return ReturnCode.ERROR;
             }
 
@@ -146,10 +146,10 @@ namespace PnPInstaller
             m_logger.Log(LogLevel.VERBOSE, "InitPnpInstallerValues()");
 
             bool isCatPatterns;
-            CommandLineParserReturnCode cmdParserRes = cmdParser.IsValueSet("catpatterns", out isCatPatterns);
+            CommandLineParserReturnCode cmdParserRes = cmdParser.IsValueSet(PnPInstallerDefs.CMD_CAT_PATTERNS_ID, out isCatPatterns);
             if (cmdParserRes != CommandLineParserReturnCode.SUCCESS)
             {
-                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", "catpatterns", cmdParserRes));
+                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", PnPInstallerDefs.CMD_CAT_PATTERNS_ID, cmdParserRes));
                 return ReturnCode.ERROR;
             }
             if (m_installAction == InstallAction.CLEAN_UNINSTALL && !isCatPatterns)
@@ -159,10 +159,10 @@ namespace PnPInstaller
             }
 
             bool isFiles;
-            cmdParserRes = cmdParser.IsValueSet("files", out isFiles);
+            cmdParserRes = cmdParser.IsValueSet(PnPInstallerDefs.CMD_FILES_ID, out isFiles);
             if (cmdParserRes != CommandLineParserReturnCode.SUCCESS)
             {
-                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", "files", cmdParserRes));
+                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", PnPInstallerDefs.CMD_FILES_ID, cmdParserRes));
                 return ReturnCode.ERROR;
             }
             if (m_installAction != InstallAction.CLEAN_UNINSTALL && !isFiles)
@@ -172,10 +172,10 @@ namespace PnPInstaller
             }
 
             bool isInfCachePath;
-            cmdParserRes = cmdParser.IsValueSet("infCachePath", out isInfCachePath);
+            cmdParserRes = cmdParser.IsValueSet(PnPInstallerDefs.CMD_INF_CACHE_PATH_ID, out isInfCachePath);
             if (cmdParserRes != CommandLineParserReturnCode.SUCCESS)
             {
-                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", "infCachePath", cmdParserRes));
+                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", PnPInstallerDefs.CMD_INF_CACHE_PATH_ID, cmdParserRes));
                 return ReturnCode.ERROR;
             }
             if (m_installAction == InstallAction.INSTALL || m_installAction == InstallAction.UNINSTALL || m_installAction == InstallAction.REPAIR)
@@ -189,7 +189,7 @@ namespace PnPInstaller
 
             if (isInfCachePath)
             {
-                cmdParser.GetValue("infCachePath", out m_infCachePath);
+                cmdParser.GetValue(PnPInstallerDefs.CMD_INF_CACHE_PATH_ID, out m_infCachePath);
                 if (String.IsNullOrEmpty(m_infCachePath))
                 {
                     m_logger.Log(LogLevel.ERROR, "m_infCachePath is empty");
@@ -198,10 +198,10 @@ namespace PnPInstaller
             }
 
             bool isPackageId;
-            cmdParserRes = cmdParser.IsValueSet("packageId", out isPackageId);
+            cmdParserRes = cmdParser.IsValueSet(PnPInstallerDefs.CMD_PACKAGE_ID_ID, out isPackageId);
             if (cmdParserRes != CommandLineParserReturnCode.SUCCESS)
             {
-                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", "packageId", cmdParserRes));
+                m_logger.Log(LogLevel.ERROR, string.Format("Failed to get argument \"{0}\", error code: {1}", PnPInstallerDefs.CMD_PACKAGE_ID_ID, cmdParserRes));
                 return ReturnCode.ERROR;
             }
             if (!isPackageId)
@@ -213,7 +213,7 @@ namespace PnPInstaller
             if (isFiles)
             {
                 string filesString;
-                cmdParser.GetValue("files", out filesString);
+                cmdParser.GetValue(PnPInstallerDefs.CMD_FILES_ID, out filesString);
                 if (String.IsNullOrEmpty(filesString))
                 {
                     m_logger.Log(LogLevel.ERROR, "filesString is empty");
@@ -249,7 +249,7 @@ namespace PnPInstaller
             if (isCatPatterns)
             {
                 string catPatternsString;
-                cmdParser.GetValue("catpatterns", out catPatternsString);
+                cmdParser.GetValue(PnPInstallerDefs.CMD_CAT_PATTERNS_ID, out catPatternsString);
                 if (String.IsNullOrEmpty(catPatternsString))
                 {
                     m_logger.Log(LogLevel.ERROR, "catPatternsString is empty");
@@ -264,7 +264,7 @@ namespace PnPInstaller
                 }
             }
 
-            cmdParser.GetValue("packageId", out m_packageId);
+            cmdParser.GetValue(PnPInstallerDefs.CMD_PACKAGE_ID_ID, out m_packageId);
             if (String.IsNullOrEmpty(m_packageId))
             {
                 m_logger.Log(LogLevel.ERROR, "m_packageId is empty");
@@ -376,7 +376,7 @@ namespace PnPInstaller
 
             if (!String.IsNullOrEmpty(pnpUtilResult))
             {
-                string pattern = StringUtils.WildCardToRegex("oem*.inf");
+                string pattern = StringUtils.WildCardToRegex(PnPInstallerDefs.PUBLISHED_NAME_WILDCARD);
                 Match match = Regex.Match(pnpUtilResult, pattern, RegexOptions.IgnoreCase);
                 if (!match.Success)
                 {
@@ -606,7 +606,7 @@ namespace PnPInstaller
             try
             {
                 // Add all INFs that uses these catalog files into the list
-                string[] allInfs = m_fileSystem.GetFilesFromDirectory(WINDOWS_INF_DIR, "oem*.inf", SearchOption.TopDirectoryOnly);
+                string[] allInfs = m_fileSystem.GetFilesFromDirectory(WINDOWS_INF_DIR, PnPInstallerDefs.PUBLISHED_NAME_WILDCARD, SearchOption.TopDirectoryOnly);
                 foreach (var inf in allInfs)
                 {
                     string catalogFile = m_fileSystem.GetCatalogFileFromINF(inf);
