@@ -615,7 +615,6 @@ namespace PnPInstaller
                     {
                         int matchCount = catPatterns
                             .Where(x => new Regex(StringUtils.WildCardToRegex(x)).IsMatch(catalogFile))
-                            .ToList()
                             .Count();
 
                         if (matchCount > 0)
