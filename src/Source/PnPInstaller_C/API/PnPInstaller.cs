@@ -447,7 +447,7 @@ namespace PnPInstaller
 
         public int UninstallINF(string inf, out string result)
         {
-            int installRes = 0;
+            int uninstallRes = 0;
             result = String.Empty;
 
             Logger.Instance.Log(LogLevel.VERBOSE, "Uninstalling INF: " + inf);
@@ -455,10 +455,10 @@ namespace PnPInstaller
             // Uninstall INF
             if (!DryMode)
             {
-                installRes = RunPnPUtil("/delete-driver " + inf + " /uninstall /f", out result);
+                uninstallRes = RunPnPUtil("/delete-driver " + inf + " /uninstall /f", out result);
             }
 
-            return installRes;
+            return uninstallRes;
         }
 
         public ReturnCode InstallInfs(List<string> infs)
@@ -580,8 +580,8 @@ namespace PnPInstaller
                 {
                     m_logger.Log(LogLevel.INFORMATION, "Uninstalling " + publishedName);
 
-                    string installResult;
-                    int retVal = UninstallINF(publishedName, out installResult);
+                    string uninstallResult;
+                    int retVal = UninstallINF(publishedName, out uninstallResult);
                     if (retVal == (int)ReturnCode.MARKED_FOR_DELETION || retVal == (int)ReturnCode.REBOOT_REQUIRED)
                     {
                         ret = ReturnCode.REBOOT_REQUIRED;
@@ -625,10 +625,10 @@ namespace PnPInstaller
                 } // END FOREACH
 
                 // Do it!
-                foreach (string info in infNames)
+                foreach (string infName in infNames)
                 {
                     string uninstallResult;
-                    int retVal = UninstallINF(info, out uninstallResult);
+                    int retVal = UninstallINF(infName, out uninstallResult);
                     if (retVal == (int)ReturnCode.MARKED_FOR_DELETION || retVal == (int)ReturnCode.REBOOT_REQUIRED)
                     {
                         ret = ReturnCode.REBOOT_REQUIRED;
